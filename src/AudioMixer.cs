@@ -595,3 +595,42 @@ public class MasterGainProvider : ISampleProvider
         return read;
     }
 }
+
+/// <summary>
+/// Pass-through provider that tracks the largest absolute sample per channel since the last
+/// ResetPeak, for the wave editor's level meter. A mono source reports the same peak on both sides.
+/// </summary>
+public class PeakMeterSampleProvider : ISampleProvider
+{
+    private readonly ISampleProvider _source;
+    private volatile float _peakL = 0f;
+    private volatile float _peakR = 0f;
+
+    public float PeakL => _peakL;
+    public float PeakR => _peakR;
+    public void ResetPeak() { _peakL = 0f; _peakR = 0f; }
+
+    public PeakMeterSampleProvider(ISampleProvider source) => _source = source;
+
+    public WaveFormat WaveFormat => _source.WaveFormat;
+
+    public int Read(float[] buffer, int offset, int count)
+    {
+        int read = _source.Read(buffer, offset, count);
+        int channels = WaveFormat.Channels;
+        float peakL = _peakL, peakR = _peakR;
+
+        for (int n = offset; n < offset + read; n += channels)
+        {
+            float l = Math.Abs(buffer[n]);
+            // Channels past the second are not metered; mono feeds both sides.
+            float r = channels >= 2 && n + 1 < offset + read ? Math.Abs(buffer[n + 1]) : l;
+            if (l > peakL) peakL = l;
+            if (r > peakR) peakR = r;
+        }
+
+        _peakL = peakL;
+        _peakR = peakR;
+        return read;
+    }
+}

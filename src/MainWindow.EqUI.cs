@@ -93,9 +93,9 @@ public partial class MainWindow
 
         // Changing the effect order invalidates the running chains, so any EQ, compressor or FX
         // preview that is playing is stopped and must be restarted to hear the new order.
-        if (_tab5PlayState != PreviewState.Stopped) StopEqPreview();
-        if (_tab6PlayState != PreviewState.Stopped) StopCompPreview();
-        if (_tab7PlayState != PreviewState.Stopped) StopFxPreview();
+        if (_tab5PlayState != PlayState.Idle) StopEqPreview();
+        if (_tab6PlayState != PlayState.Idle) StopCompPreview();
+        if (_tab7PlayState != PlayState.Idle) StopFxPreview();
     }
 
     // ── EQ: Log Scale Helpers ─────────────────────────────────────────────

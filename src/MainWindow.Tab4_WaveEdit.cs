@@ -180,6 +180,17 @@ namespace GuitarVideoBuilder
             catch (Exception ex) { txtWaveEditStatus.Text = $"Write failed: {ex.Message}"; }
         }
 
+        /// <summary>
+        /// Writes the Tab 4 edits that are not yet in the FX source WAV; the FX previews, the
+        /// measurement and Save WAV call it before they read that file.
+        /// </summary>
+        private void WritePendingWaveEdits()
+        {
+            if (!_fxSourcePending) return;
+            WriteWaveDataToFile();
+            _fxSourcePending = false;
+        }
+
         // ── Fade ──────────────────────────────────────────────────────────────
 
         // Returns the gain multiplier [0-1] for a normalised position t where 0=start, 1=end.

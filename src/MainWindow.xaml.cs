@@ -370,10 +370,10 @@ namespace GuitarVideoBuilder
             // Tab4 WaveEdit
             project.Tab4WaveEdit.Operations = _operations.Select(o => new WaveEditData
             {
-                Type = (int)o.Type,
-                StartFrame = o.StartFrame,
-                EndFrame = o.EndFrame,
-                Curve = (int)o.Curve
+                Type = o.Type.ToString(),
+                StartSample = o.StartSample,
+                EndSample = o.EndSample,
+                CurveType = o.CurveType
             }).ToArray();
 
             // Tab5 Eq
@@ -383,15 +383,15 @@ namespace GuitarVideoBuilder
             // whatever ProjectFile initializes it to.
             if (_eqProvider != null)
             {
-                // Filter type is saved as its int value, so the filter enum order must stay stable
-                // for saved bands to reload correctly.
+                // Bands are saved in provider order, and the loader applies them by index only
+                // when the count matches.
                 project.Tab5Eq.Bands = _eqProvider.Bands.Select(b => new ProjectEqBand
                 {
-                    CenterFreq = b.CenterFreq,
+                    Enabled = b.Enabled,
+                    Frequency = b.Frequency,
                     GainDb = b.GainDb,
                     Q = b.Q,
-                    Filter = (int)b.Filter,
-                    Enabled = b.Enabled
+                    Slope = b.Slope
                 }).ToArray();
             }
 

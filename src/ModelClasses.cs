@@ -9,7 +9,13 @@ using System.Windows;
 
 namespace GuitarVideoBuilder;
 
-public enum EQBandType { LowCut, HighPass, LowPass, LowShelf, HighShelf, Peaking }
+public enum EQBandType { LowCut, HighPass, LowPass, LowShelf, HighShelf, Peak }
+
+/// <summary>
+/// Play state of a tab's preview. Empty means its pipeline has been disposed and must be rebuilt
+/// before it can play again.
+/// </summary>
+public enum PlayState { Idle, Playing, Paused, Empty }
 
 /// <summary>
 /// Each setter marks _dirty so a reader knows to rebuild coefficients. Each field is volatile on
