@@ -180,6 +180,7 @@ namespace GuitarVideoBuilder
             // ===== Tab2: WAV + バッチ一致結果 + 手動Adjust + プレビュー再生成 =====
             _wavPath = p.Common.WavPath;
             txtWavPath.Text = _wavPath;
+            UpdateTab2Info();
             _syncOffsetMs = p.Common.SyncOffsetMs;
             _manualAdjustMs = p.Common.ManualAdjustMs;
             // The committed value starts equal to the saved adjust, so a reloaded project has no
