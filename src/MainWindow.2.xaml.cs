@@ -347,17 +347,20 @@ public partial class MainWindow : Window
         CompUpdateTimeDisplay();
     }
 
-    private string GetCompUserPresetsFolder()
+    private string GetCompUserPresetsFolder() => GetUserPresetsFolder("CompPresets");
+
+    /// <summary>User preset folder of the given name (CompPresets, EqPresets) under LocalAppData.</summary>
+    private string GetUserPresetsFolder(string folderName)
     {
         string folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "GuitarVideoBuilder", "CompPresets");
+            "GuitarVideoBuilder", folderName);
         // The folder is created on every call, so callers can list or write without checking
         // first.
         if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
 
         // Migrate legacy presets from the application folder
-        string legacyFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CompPresets");
+        string legacyFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folderName);
         if (Directory.Exists(legacyFolder))
         {
             try
@@ -378,11 +381,13 @@ public partial class MainWindow : Window
         return folder;
     }
 
-    private void RefreshCompUserPresetList()
+    private void RefreshCompUserPresetList() => FillUserPresetList(cmbCompUserPreset, GetCompUserPresetsFolder());
+
+    private static void FillUserPresetList(ComboBox cmb, string folder)
     {
-        cmbCompUserPreset.Items.Clear();
-        foreach (string file in Directory.GetFiles(GetCompUserPresetsFolder(), "*.json").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
-            cmbCompUserPreset.Items.Add(Path.GetFileNameWithoutExtension(file));
+        cmb.Items.Clear();
+        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            cmb.Items.Add(Path.GetFileNameWithoutExtension(file));
     }
 
     private void BtnCompSavePreset_Click(object sender, RoutedEventArgs e)
