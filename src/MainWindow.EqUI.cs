@@ -96,6 +96,10 @@ public partial class MainWindow
         if (_tab5PlayState != PlayState.Idle) StopEqPreview();
         if (_tab6PlayState != PlayState.Idle) StopCompPreview();
         if (_tab7PlayState != PlayState.Idle) StopFxPreview();
+        // A stopped Tab 7 preview keeps its chain, so the chains are dropped to be rebuilt in the
+        // new order, and a measurement of the old order no longer holds.
+        DisposeFxPipeline();
+        InvalidateFxMeasure();
     }
 
     // ── EQ: Log Scale Helpers ─────────────────────────────────────────────
@@ -297,7 +301,8 @@ public partial class MainWindow
         if (_eqProvider != null) return _eqProvider;
         int sr = _waveSampleRate > 0 ? _waveSampleRate : 44100;
         ISampleProvider dummy = new SignalGenerator(sr, 2) { Gain = 0, Type = SignalGeneratorType.Sin };
-        _eqProvider = new ParametricEQProvider(dummy);
+        // It starts as the checkbox says, since ChkEqEnabled_Changed reaches only an existing one.
+        _eqProvider = new ParametricEQProvider(dummy) { Enabled = chkEqEnabled.IsChecked == true };
         return _eqProvider;
     }
 

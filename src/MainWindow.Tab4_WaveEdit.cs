@@ -187,6 +187,8 @@ namespace GuitarVideoBuilder
         private void WritePendingWaveEdits()
         {
             if (!_fxSourcePending) return;
+            // The preview readers hold the file open, so they are closed before it is written.
+            DisposeFxPipeline();
             WriteWaveDataToFile();
             _fxSourcePending = false;
         }
