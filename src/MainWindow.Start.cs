@@ -94,7 +94,7 @@ public partial class MainWindow
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
             File.WriteAllText(SettingsPath, JsonSerializer.Serialize(_settings, ProjectJsonOptions));
         }
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -151,10 +151,11 @@ public partial class MainWindow
         e.Handled = true;
         MediaPlayer player = tab == 0 ? _mediaPlayer : _syncPlayer;
         if (player == null || player.Length <= 0) return;
-        // As the seek bar does: reopening a muted preview with audio restarts it, so it comes first.
-        if (tab == 1) await ReloadSyncVlcWithAudioAsync();
         int step = _settings.StepMs > 0 ? _settings.StepMs : 1000;
         long time = Math.Clamp(player.Time + (e.Key == _rewindKey ? -step : step), 0, player.Length);
+        // As the seek bar does: reopening a muted preview with audio restarts it, so it comes
+        // before the new time is set.
+        if (tab == 1) await ReloadSyncVlcWithAudioAsync();
         player.Time = time;
         if (tab == 0)
             UpdateTimeDisplay();

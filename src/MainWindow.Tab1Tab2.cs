@@ -223,6 +223,8 @@ public partial class MainWindow
     /// <summary>Marks Tab 4's data stale so it is reloaded from the current FX source.</summary>
     private void DropWaveEditorData()
     {
+        // A Tab 4 playback of the dropped data could no longer be stopped once its buttons update.
+        StopWaveEditPlayback();
         _waveDataLoaded = false;
         _waveData = null;
         _waveDataSource = null;

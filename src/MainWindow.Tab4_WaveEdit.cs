@@ -166,9 +166,9 @@ namespace GuitarVideoBuilder
             ApplyEditAndRefresh();
         }
 
-        private void WriteWaveDataToFile()
+        private bool WriteWaveDataToFile()
         {
-            if (_waveData == null || _fxSourceWavPath == null) return;
+            if (_waveData == null || _fxSourceWavPath == null) return false;
             try
             {
                 // Writes 32-bit IEEE float WAV at the current rate and channel count. Any failure
@@ -176,8 +176,9 @@ namespace GuitarVideoBuilder
                 using var w = new WaveFileWriter(_fxSourceWavPath, WaveFormat.CreateIeeeFloatWaveFormat(_waveSampleRate, _waveChannels));
                 w.WriteSamples(_waveData, 0, _waveData.Length);
                 DisposeFxPipeline();
+                return true;
             }
-            catch (Exception ex) { txtWaveEditStatus.Text = $"Write failed: {ex.Message}"; }
+            catch (Exception ex) { txtWaveEditStatus.Text = $"Write failed: {ex.Message}"; return false; }
         }
 
         /// <summary>
@@ -189,8 +190,8 @@ namespace GuitarVideoBuilder
             if (!_fxSourcePending) return;
             // The preview readers hold the file open, so they are closed before it is written.
             DisposeFxPipeline();
-            WriteWaveDataToFile();
-            _fxSourcePending = false;
+            // A failed write keeps the edits pending, so the next reader tries again.
+            if (WriteWaveDataToFile()) _fxSourcePending = false;
         }
 
         // ── Fade ──────────────────────────────────────────────────────────────
