@@ -306,11 +306,23 @@ public partial class MainWindow
         // The FX readers hold the current source open.
         DisposeFxPipeline();
         string path = Path.Combine(Path.GetTempPath(), $"gvb_fxsource_{DateTime.Now.Ticks}.wav");
-        var (code, _) = await RunFFmpegAsync($"-i \"{_previewPath}\" -vn -c:a pcm_f32le \"{path}\"", timeoutSec: 120);
+        string raw = path + ".ffmpeg.wav";
+        var (code, _) = await RunFFmpegAsync($"-i \"{_previewPath}\" -vn -c:a pcm_f32le \"{raw}\"", timeoutSec: 120);
         if (code != 0) return false;
 
-        using (var reader = new WaveFileReader(path))
-            _fxSourceWavDuration = reader.TotalTime;
+        // ffmpeg gives float WAVs the extensible header, which AudioFileReader cannot open; the
+        // samples are written again under the plain IEEE float header that WriteWaveDataToFile writes.
+        try
+        {
+            await Task.Run(() =>
+            {
+                using var reader = new WaveFileReader(raw);
+                _fxSourceWavDuration = reader.TotalTime;
+                var format = WaveFormat.CreateIeeeFloatWaveFormat(reader.WaveFormat.SampleRate, reader.WaveFormat.Channels);
+                WaveFileWriter.CreateWaveFile(path, new RawSourceWaveStream(reader, format));
+            });
+        }
+        finally { File.Delete(raw); }
         _fxSourceWavPath = path;
         DropWaveEditorData();
         return true;
