@@ -39,6 +39,14 @@ public partial class MainWindow
             if (!_isSyncSeeking && _syncPlayer != null)
                 progressSeekSync.Value = Math.Clamp(_syncPlayer.Position, 0, 1) * progressSeekSync.Maximum;
             SyncUpdateTimeDisplayValues();
+            // As in Tab 1: leaving Playing at the end re-enables ▶ Preview, which plays it again.
+            if (_syncPlayer?.State == VLCState.Ended && _tab2PlayState == PlayState.Playing)
+            {
+                _syncTimer.Stop();
+                _tab2PlayState = PlayState.Paused;
+                progressSeekSync.Value = progressSeekSync.Maximum;
+                UpdateSyncPlaybackButtons();
+            }
         };
         _fxTimer.Tick += FxTimer_Tick;
 

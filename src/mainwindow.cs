@@ -216,6 +216,8 @@ namespace GuitarVideoBuilder
 
             _previewPath = previewPath;
             _basePreviewPath = previewPath;
+            // As BtnSync_Click does: only the rotated LibVLC turns the preview upright.
+            RecreateSyncPlayer(_videoRotation != 0);
             _syncReady = true;
             SetAdjustControlsEnabled(true);
             btnAdjustReset.IsEnabled = true;
