@@ -390,6 +390,54 @@ public partial class MainWindow : Window
             cmb.Items.Add(Path.GetFileNameWithoutExtension(file));
     }
 
+    /// <summary>
+    /// The file a preset Save writes, named by the combo's text or, when that is blank, by a
+    /// prompt; null when the prompt is cancelled or an overwrite is refused.
+    /// </summary>
+    private string ChooseUserPresetPath(ComboBox cmb, string folder, string title)
+    {
+        // Use editable text; prompt only when blank
+        string name = cmb.Text?.Trim() ?? "";
+        if (string.IsNullOrEmpty(name))
+        {
+            name = PromptPresetName(title);
+            if (string.IsNullOrEmpty(name)) return null;
+        }
+
+        // Sanitize file name
+        foreach (char ch in Path.GetInvalidFileNameChars()) name = name.Replace(ch, '_');
+        string path = Path.Combine(folder, name + ".json");
+
+        if (File.Exists(path))
+        {
+            var confirm = System.Windows.MessageBox.Show($"Overwrite '{name}'?",
+                title, MessageBoxButton.YesNo, MessageBoxImage.Question);
+            if (confirm != MessageBoxResult.Yes) return null;
+        }
+        return path;
+    }
+
+    /// <summary>Deletes the preset named in the combo once the user agrees; false when nothing was deleted.</summary>
+    private bool DeleteUserPreset(ComboBox cmb, string folder, TextBlock status, string title)
+    {
+        string name = cmb.SelectedItem?.ToString();
+        // When nothing is selected, the typed text is used. This is the case after a load, which
+        // clears SelectedIndex.
+        if (string.IsNullOrEmpty(name)) name = cmb.Text?.Trim();
+        if (string.IsNullOrEmpty(name)) { status.Text = "Select a preset to delete"; return false; }
+
+        string path = Path.Combine(folder, name + ".json");
+        if (!File.Exists(path)) { status.Text = "Preset not found: " + name; return false; }
+
+        var confirm = System.Windows.MessageBox.Show($"Delete '{name}'?",
+            title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
+        if (confirm != MessageBoxResult.Yes) return false;
+
+        File.Delete(path);
+        status.Text = "Deleted: " + name;
+        return true;
+    }
+
     private void BtnCompSavePreset_Click(object sender, RoutedEventArgs e)
     {
         var data = new CompPresetData
@@ -401,24 +449,9 @@ public partial class MainWindow : Window
             MakeupDb = (float)sliderCompMakeup.Value
         };
 
-        // Use editable text; prompt only when blank
-        string name = cmbCompUserPreset.Text?.Trim() ?? "";
-        if (string.IsNullOrEmpty(name))
-        {
-            name = PromptPresetName("Save Comp Preset");
-            if (string.IsNullOrEmpty(name)) return;
-        }
-
-        // Sanitize file name
-        foreach (char ch in Path.GetInvalidFileNameChars()) name = name.Replace(ch, '_');
-        string path = Path.Combine(GetCompUserPresetsFolder(), name + ".json");
-
-        if (File.Exists(path))
-        {
-            var confirm = System.Windows.MessageBox.Show($"Overwrite '{name}'?",
-                "Save Comp Preset", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (confirm != MessageBoxResult.Yes) return;
-        }
+        string path = ChooseUserPresetPath(cmbCompUserPreset, GetCompUserPresetsFolder(), "Save Comp Preset");
+        if (path == null) return;
+        string name = Path.GetFileNameWithoutExtension(path);
 
         var options = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
         string json = System.Text.Json.JsonSerializer.Serialize(data, options);
@@ -498,27 +531,12 @@ public partial class MainWindow : Window
 
     private void BtnCompDeletePreset_Click(object sender, RoutedEventArgs e)
     {
-        string? name = cmbCompUserPreset.SelectedItem?.ToString();
-        // When nothing is selected, the typed text is used. This is the case after a load, which
-        // clears SelectedIndex.
-        if (string.IsNullOrEmpty(name)) name = cmbCompUserPreset.Text?.Trim();
-        if (string.IsNullOrEmpty(name)) { txtCompStatus.Text = "Select a preset to delete"; return; }
-
-        string path = Path.Combine(GetCompUserPresetsFolder(), name + ".json");
-        if (!File.Exists(path)) { txtCompStatus.Text = "Preset not found: " + name; return; }
-
-        var confirm = System.Windows.MessageBox.Show($"Delete '{name}'?",
-            "Delete Comp Preset", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (confirm != MessageBoxResult.Yes) return;
-
-        File.Delete(path);
+        if (!DeleteUserPreset(cmbCompUserPreset, GetCompUserPresetsFolder(), txtCompStatus, "Delete Comp Preset")) return;
         _suppressCompUserPresetChanged = true;
         RefreshCompUserPresetList();
         cmbCompUserPreset.SelectedIndex = -1;
         cmbCompUserPreset.Text = "";
         _suppressCompUserPresetChanged = false;
-
-        txtCompStatus.Text = "Deleted: " + name;
     }
 
     #endregion

@@ -181,18 +181,9 @@ public partial class MainWindow
             }).ToArray()
         };
 
-        // Use editable text; prompt only when blank
-        string name = cmbEqUserPreset.Text?.Trim() ?? "";
-        if (string.IsNullOrEmpty(name))
-        {
-            name = PromptPresetName("Save EQ Preset");
-            if (string.IsNullOrEmpty(name)) return;
-        }
-        foreach (char ch in Path.GetInvalidFileNameChars()) name = name.Replace(ch, '_');
-        string path = Path.Combine(GetEqUserPresetsFolder(), name + ".json");
-
-        if (File.Exists(path) && System.Windows.MessageBox.Show($"Overwrite '{name}'?",
-                "Save EQ Preset", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        string path = ChooseUserPresetPath(cmbEqUserPreset, GetEqUserPresetsFolder(), "Save EQ Preset");
+        if (path == null) return;
+        string name = Path.GetFileNameWithoutExtension(path);
 
         File.WriteAllText(path, JsonSerializer.Serialize(data, ProjectJsonOptions), Encoding.UTF8);
 
@@ -251,24 +242,12 @@ public partial class MainWindow
 
     private void BtnEqDeletePreset_Click(object sender, RoutedEventArgs e)
     {
-        string name = cmbEqUserPreset.SelectedItem?.ToString();
-        if (string.IsNullOrEmpty(name)) name = cmbEqUserPreset.Text?.Trim();
-        if (string.IsNullOrEmpty(name)) { txtEqBandInfo.Text = "Select a preset to delete"; return; }
-
-        string path = Path.Combine(GetEqUserPresetsFolder(), name + ".json");
-        if (!File.Exists(path)) { txtEqBandInfo.Text = "Preset not found: " + name; return; }
-
-        if (System.Windows.MessageBox.Show($"Delete '{name}'?", "Delete EQ Preset",
-                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-
-        File.Delete(path);
+        if (!DeleteUserPreset(cmbEqUserPreset, GetEqUserPresetsFolder(), txtEqBandInfo, "Delete EQ Preset")) return;
         _suppressUserPresetChanged = true;
         RefreshEqUserPresetList();
         cmbEqUserPreset.SelectedIndex = -1;
         cmbEqUserPreset.Text = "";
         _suppressUserPresetChanged = false;
-
-        txtEqBandInfo.Text = "Deleted: " + name;
     }
 
     #endregion
