@@ -124,9 +124,9 @@ public class ParametricEQProvider : ISampleProvider
                     double A = Math.Pow(10.0, band.GainDb / 40.0);
                     double sqrtA = Math.Sqrt(A);
                     // Shelf steepness comes from Q through a square root. Q = 0.71 with 0 dB gain
-                    // gives (2)(0.408)+2 = 2.82, but large gain with high Q can make the term
-                    // negative and produce NaN.
-                    double shelfAlpha = (sinW0 / 2.0) * Math.Sqrt((A + 1.0 / A) * (1.0 / band.Q - 1.0) + 2.0);
+                    // gives (2)(0.408)+2 = 2.82. Large gain with high Q would make the term
+                    // negative, so it is kept at 0.01 or more: the shelf resonates no more than Q 10.
+                    double shelfAlpha = (sinW0 / 2.0) * Math.Sqrt(Math.Max((A + 1.0 / A) * (1.0 / band.Q - 1.0) + 2.0, 0.01));
                     b0 = A * ((A + 1.0) - (A - 1.0) * cosW0 + 2.0 * sqrtA * shelfAlpha);
                     b1 = 2.0 * A * ((A - 1.0) - (A + 1.0) * cosW0);
                     b2 = A * ((A + 1.0) - (A - 1.0) * cosW0 - 2.0 * sqrtA * shelfAlpha);
@@ -139,7 +139,7 @@ public class ParametricEQProvider : ISampleProvider
                 {
                     double A = Math.Pow(10.0, band.GainDb / 40.0);
                     double sqrtA = Math.Sqrt(A);
-                    double shelfAlpha = (sinW0 / 2.0) * Math.Sqrt((A + 1.0 / A) * (1.0 / band.Q - 1.0) + 2.0);
+                    double shelfAlpha = (sinW0 / 2.0) * Math.Sqrt(Math.Max((A + 1.0 / A) * (1.0 / band.Q - 1.0) + 2.0, 0.01));
                     b0 = A * ((A + 1.0) + (A - 1.0) * cosW0 + 2.0 * sqrtA * shelfAlpha);
                     b1 = -2.0 * A * ((A - 1.0) + (A + 1.0) * cosW0);
                     b2 = A * ((A + 1.0) + (A - 1.0) * cosW0 - 2.0 * sqrtA * shelfAlpha);
@@ -218,7 +218,7 @@ public class ParametricEQProvider : ISampleProvider
                 {
                     double A = Math.Pow(10.0, b.GainDb / 40.0);
                     double sqA = Math.Sqrt(A);
-                    double sa = (sinW0b / 2.0) * Math.Sqrt((A + 1.0 / A) * (1.0 / b.Q - 1.0) + 2.0);
+                    double sa = (sinW0b / 2.0) * Math.Sqrt(Math.Max((A + 1.0 / A) * (1.0 / b.Q - 1.0) + 2.0, 0.01));
                     bb0 = A * ((A + 1.0) - (A - 1.0) * cosW0b + 2.0 * sqA * sa);
                     bb1 = 2.0 * A * ((A - 1.0) - (A + 1.0) * cosW0b);
                     bb2 = A * ((A + 1.0) - (A - 1.0) * cosW0b - 2.0 * sqA * sa);
@@ -231,7 +231,7 @@ public class ParametricEQProvider : ISampleProvider
                 {
                     double A = Math.Pow(10.0, b.GainDb / 40.0);
                     double sqA = Math.Sqrt(A);
-                    double sa = (sinW0b / 2.0) * Math.Sqrt((A + 1.0 / A) * (1.0 / b.Q - 1.0) + 2.0);
+                    double sa = (sinW0b / 2.0) * Math.Sqrt(Math.Max((A + 1.0 / A) * (1.0 / b.Q - 1.0) + 2.0, 0.01));
                     bb0 = A * ((A + 1.0) + (A - 1.0) * cosW0b + 2.0 * sqA * sa);
                     bb1 = -2.0 * A * ((A - 1.0) + (A + 1.0) * cosW0b);
                     bb2 = A * ((A + 1.0) + (A - 1.0) * cosW0b - 2.0 * sqA * sa);

@@ -40,6 +40,21 @@ public class ParametricEqTests
     }
 
     [Fact]
+    public void ShelvesAtHighGainAndHighQStayFinite()
+    {
+        foreach (int i in new[] { 1, 6 })
+        {
+            var eq = new ParametricEQProvider(new ArraySampleProvider(TestAudio.Sine(1000, 0.1, 4800)));
+            eq.Bands[i].GainDb = 24f;
+            eq.Bands[i].Q = 10f;
+            eq.Bands[i].Enabled = true;
+
+            Assert.All(TestAudio.ReadAll(eq, 4800), s => Assert.True(float.IsFinite(s)));
+            Assert.True(double.IsFinite(eq.GetMagnitudeDb(eq.Bands[i].Frequency)), eq.Bands[i].Label);
+        }
+    }
+
+    [Fact]
     public void DisabledProviderPassesSamplesUnchanged()
     {
         var input = TestAudio.Sine(1000, 0.3, 4800, channels: 2);
