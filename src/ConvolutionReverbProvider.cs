@@ -10,6 +10,8 @@ namespace GuitarVideoBuilder;
 public class ConvolutionReverbProvider : ISampleProvider
 {
     private readonly ISampleProvider _source;
+    // Guards the IR swap against the audio thread's set-up, so both see one IR whole.
+    private readonly object _irLock = new();
     private volatile bool _enabled;
     private bool _irStereo;
 
@@ -99,11 +101,14 @@ public class ConvolutionReverbProvider : ISampleProvider
                     right = left;
             }
 
-            // Atomically replace the reference so concurrent Read() always
-            // sees a complete IR — never a half-loaded array.
-            _initialized = false;   // signal convolver to re-pre-compute
-            _irLeft = left;
-            _irRight = right;
+            // Both channels are replaced under the lock, so concurrent Read() always sees a
+            // complete IR, and the convolver then re-pre-computes from it.
+            lock (_irLock)
+            {
+                _irLeft = left;
+                _irRight = right;
+                _initialized = false;
+            }
         }
         catch (Exception)
         {
@@ -116,9 +121,12 @@ public class ConvolutionReverbProvider : ISampleProvider
 
     public void ClearIR()
     {
-        _irLeft = Array.Empty<float>();
-        _irRight = Array.Empty<float>();
-        _initialized = false;
+        lock (_irLock)
+        {
+            _irLeft = Array.Empty<float>();
+            _irRight = Array.Empty<float>();
+            _initialized = false;
+        }
     }
     public int OverrideBlockSize { get; set; } = 0; // 0 = default
 
@@ -210,11 +218,14 @@ public class ConvolutionReverbProvider : ISampleProvider
 
     public void ProcessBuffer(float[] buffer, int offset, int count)
     {
-        if (!_initialized)
-            Initialize();
+        lock (_irLock)
+        {
+            if (!_initialized)
+                Initialize();
 
-        if (_irLeft.Length == 0)
-            return; // leave samples untouched
+            if (_irLeft.Length == 0)
+                return; // leave samples untouched
+        }
 
         var channels = WaveFormat.Channels;
         if (channels == 2)
@@ -333,8 +344,9 @@ public class ConvolutionReverbProvider : ISampleProvider
     public int Read(float[] buffer, int offset, int count)
     {
         var read = _source.Read(buffer, offset, count);
-        // The buffer is replaced in place by wet-only signal; no dry signal remains.
-        ProcessBuffer(buffer, offset, read);
+        // While enabled, the buffer is replaced in place by wet-only signal; no dry signal remains.
+        if (_enabled)
+            ProcessBuffer(buffer, offset, read);
         return read;
     }
 

@@ -56,6 +56,16 @@ public class ReverbTests : IDisposable
     }
 
     [Fact]
+    public void DisabledProviderPassesSamplesUnchanged()
+    {
+        var input = TestAudio.Sine(440, 0.5, 64);
+        var conv = new ConvolutionReverbProvider(new ArraySampleProvider(input)) { OverrideBlockSize = Block };
+        conv.LoadIR(_irPath);
+
+        Assert.Equal(input, TestAudio.ReadAll(conv, input.Length, block: 16));
+    }
+
+    [Fact]
     public void FailedLoadClearsThePreviousIr()
     {
         var conv = new ConvolutionReverbProvider(new ArraySampleProvider(new float[16]));
