@@ -46,10 +46,11 @@ namespace GuitarVideoBuilder
                 return (data, ch, rate, r.TotalTime);
             }).ContinueWith(t =>
             {
-                // This runs on the UI thread. It skips a faulted load, and skips the result when
-                // another path has already loaded the data, so that newer state is not
-                // overwritten.
-                if (t.IsFaulted || _waveDataLoaded) return;
+                // This runs on the UI thread. A faulted load is rethrown for LoadWaveformDataAsync
+                // to show, and the result is skipped when another path has already loaded the
+                // data, so that newer state is not overwritten.
+                if (t.IsFaulted) throw t.Exception!.InnerException!;
+                if (_waveDataLoaded) return;
                 var (data, ch, rate, _) = t.Result;
                 _waveDataSource = data;
                 // _waveDataSource keeps the unedited samples, and _waveData is a separate copy
@@ -147,6 +148,8 @@ namespace GuitarVideoBuilder
             }
             catch (Exception ex)
             {
+                // A failed preload is dropped, so the next visit reads the file again.
+                _waveLoadTask = null;
                 txtWaveEditStatus.Text = "Failed to load WAV: " + ex.Message;
             }
         }
@@ -454,7 +457,9 @@ namespace GuitarVideoBuilder
         {
             foreach (double db in dbValues)
             {
-                double amp = Math.Pow(10, db / EqMinFreq);
+                // The ticks follow the vertical zoom as DrawWaveform does; one above the lane is left out.
+                double amp = Math.Pow(10, db / EqMinFreq) * _waveVZoom;
+                if (amp > 1) continue;
                 double yTop = centerY - amp * halfHeight;
                 double yBot = centerY + amp * halfHeight;
                 Pen actualPen = db == 0 ? zeroPen : tickPen;

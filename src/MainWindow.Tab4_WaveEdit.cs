@@ -125,10 +125,8 @@ namespace GuitarVideoBuilder
             bool hasSel  = HasValidSelection && _waveDataLoaded;
             bool idle    = _tab4PlayState != PlayState.Playing;
             btnWavSilence.IsEnabled = hasSel && idle;
-            // Fade In needs _waveZoomAnchor to be 1 and Fade Out needs it to be 2; the Silence
-            // button does not check it.
-            btnWavFadeIn.IsEnabled  = hasSel && _waveZoomAnchor is 1 && idle;
-            btnWavFadeOut.IsEnabled = hasSel && _waveZoomAnchor is 2 && idle;
+            btnWavFadeIn.IsEnabled  = hasSel && idle;
+            btnWavFadeOut.IsEnabled = hasSel && idle;
             btnWavUndo.IsEnabled    = _operations.Count > 0 && idle;
             btnWavRedo.IsEnabled    = _redoStack.Count  > 0 && idle;
 
