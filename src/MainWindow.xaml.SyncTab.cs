@@ -80,8 +80,8 @@ public partial class MainWindow
             var (offsetMs, bestCorrelation, bestOffsetSamples) = await Task.Run(() =>
                 ComputeCrossCorrelationOffset(mp4AudioPath, wavTempPath, SyncSampleRate));
 
-            // The detected offset replaces the old one; any manual adjustment still pending is
-            // added for this preview and then reset to zero below.
+            // The detected offset replaces the old one, and the preview is built at it alone, since
+            // the manual adjustment is reset to zero below.
             _syncOffsetMs = offsetMs;
             var offsetTs = TimeSpan.FromMilliseconds(_syncOffsetMs);
             txtOffset.Text = $"Offset: {FormatTime(offsetTs)}";
@@ -93,7 +93,7 @@ public partial class MainWindow
             var (preCutArgs, mergeArgs, preCutWavPath) = BuildMergeArgsTwoPass(
                 _videoPath, _wavPath,
                 _inPoint.Value, _outPoint.Value,
-                _syncOffsetMs + _manualAdjustMs, previewPath,
+                _syncOffsetMs, previewPath,
                  "copy");
 
             var (preCutCode, preCutErr) = await RunFFmpegAsync(preCutArgs, 120);

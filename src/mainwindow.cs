@@ -168,7 +168,8 @@ namespace GuitarVideoBuilder
                 throw new FileNotFoundException("WAV file not found:\n" + p.Common.WavPath);
 
             // ===== Tab1: 動画読み込み + IN/OUT 復元 =====
-            await LoadVideoFile(p.Common.VideoPath);
+            if (!await LoadVideoFile(p.Common.VideoPath))
+                throw new Exception("Video load failed:\n" + p.Common.VideoPath);
             _inPoint = TimeSpan.FromSeconds(p.Common.InPointSec);
             _outPoint = TimeSpan.FromSeconds(p.Common.OutPointSec);
             _videoRotation = p.Common.VideoRotation;
@@ -553,11 +554,12 @@ namespace GuitarVideoBuilder
         }
 
 
-        private async Task LoadVideoFile(string filePath)
+        /// <summary>Returns false when the load failed or another load was still running.</summary>
+        private async Task<bool> LoadVideoFile(string filePath)
         {
             // Re-entrant calls, e.g. a second drop while a video is loading, return immediately so
             // two loads never interleave on the shared player.
-            if (_isLoadingVideo) return;
+            if (_isLoadingVideo) return false;
             _isLoadingVideo = true;
             try
             {
@@ -631,10 +633,12 @@ namespace GuitarVideoBuilder
             // cleared.
             ResetTab2State();  // 動画が変わるので、Tab2 の状態をリセット
             UpdateTab2Info();
+            return true;
             }
             catch (Exception ex)
             {
                 txtCutStatus.Text = "Failed to load video: " + ex.Message;
+                return false;
             }
             finally
             {
