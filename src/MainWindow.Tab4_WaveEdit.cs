@@ -59,8 +59,8 @@ namespace GuitarVideoBuilder
 
             Point pt = e.GetPosition(canvasWaveform);
             // The end is taken from the release point itself, since the last move event may lag
-            // behind it.
-            _waveSelEndSample = XToFrame(pt.X);
+            // behind it, clamped to the panel as the drag is.
+            _waveSelEndSample = XToFrame(Math.Clamp(pt.X, 0, gridWaveform.ActualWidth));
 
             // Swap so start <= end
             if (_waveSelStartSample > _waveSelEndSample)
@@ -188,8 +188,10 @@ namespace GuitarVideoBuilder
             if (!_fxSourcePending) return;
             // The preview readers hold the file open, so they are closed before it is written.
             DisposeFxPipeline();
-            // A failed write keeps the edits pending, so the next reader tries again.
-            if (WriteWaveDataToFile()) _fxSourcePending = false;
+            // A failed write keeps the edits pending, so the next reader tries again, and is thrown,
+            // so that this reader does not go on without them.
+            if (!WriteWaveDataToFile()) throw new IOException(txtWaveEditStatus.Text);
+            _fxSourcePending = false;
         }
 
         // ── Fade ──────────────────────────────────────────────────────────────
