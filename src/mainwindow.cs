@@ -169,7 +169,7 @@ namespace GuitarVideoBuilder
 
             // ===== Tab1: 動画読み込み + IN/OUT 復元 =====
             if (!await LoadVideoFile(p.Common.VideoPath))
-                throw new Exception("Video load failed:\n" + p.Common.VideoPath);
+                throw new Exception("The video did not load (or another load or Auto Sync was running):\n" + p.Common.VideoPath);
             _inPoint = TimeSpan.FromSeconds(p.Common.InPointSec);
             _outPoint = TimeSpan.FromSeconds(p.Common.OutPointSec);
             _videoRotation = p.Common.VideoRotation;
@@ -554,12 +554,13 @@ namespace GuitarVideoBuilder
         }
 
 
-        /// <summary>Returns false when the load failed or another load was still running.</summary>
+        /// <summary>Returns false when the load failed or another load or Auto Sync was running.</summary>
         private async Task<bool> LoadVideoFile(string filePath)
         {
             // Re-entrant calls, e.g. a second drop while a video is loading, return immediately so
-            // two loads never interleave on the shared player.
-            if (_isLoadingVideo) return false;
+            // two loads never interleave on the shared player; so do calls during Auto Sync, which
+            // reads the video, IN/OUT and offset again after its awaits.
+            if (_isLoadingVideo || _isSyncing) return false;
             _isLoadingVideo = true;
             try
             {
