@@ -125,7 +125,8 @@ public class ParametricEQProvider : ISampleProvider
                     double sqrtA = Math.Sqrt(A);
                     // Shelf steepness comes from Q through a square root. Q = 0.71 with 0 dB gain
                     // gives (2)(0.408)+2 = 2.82. Large gain with high Q would make the term
-                    // negative, so it is kept at 0.01 or more: the shelf resonates no more than Q 10.
+                    // negative, so it is kept at 0.01 or more: the shelf resonates no more than
+                    // Q 10.
                     double shelfAlpha = (sinW0 / 2.0) * Math.Sqrt(Math.Max((A + 1.0 / A) * (1.0 / band.Q - 1.0) + 2.0, 0.01));
                     b0 = A * ((A + 1.0) - (A - 1.0) * cosW0 + 2.0 * sqrtA * shelfAlpha);
                     b1 = 2.0 * A * ((A - 1.0) - (A + 1.0) * cosW0);

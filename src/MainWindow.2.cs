@@ -457,7 +457,8 @@ namespace GuitarVideoBuilder
         {
             foreach (double db in dbValues)
             {
-                // The ticks follow the vertical zoom as DrawWaveform does; one above the lane is left out.
+                // The ticks follow the vertical zoom as DrawWaveform does; one above the lane is
+                // left out.
                 double amp = Math.Pow(10, db / EqMinFreq) * _waveVZoom;
                 if (amp > 1) continue;
                 double yTop = centerY - amp * halfHeight;

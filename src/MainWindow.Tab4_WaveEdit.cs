@@ -188,8 +188,8 @@ namespace GuitarVideoBuilder
             if (!_fxSourcePending) return;
             // The preview readers hold the file open, so they are closed before it is written.
             DisposeFxPipeline();
-            // A failed write keeps the edits pending, so the next reader tries again, and is thrown,
-            // so that this reader does not go on without them.
+            // A failed write keeps the edits pending, so the next reader tries again, and is
+            // thrown, so that this reader does not go on without them.
             if (!WriteWaveDataToFile()) throw new IOException(txtWaveEditStatus.Text);
             _fxSourcePending = false;
         }
