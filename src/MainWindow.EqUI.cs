@@ -331,7 +331,7 @@ public partial class MainWindow
             Color col = EqBandColors[i];
             bool isSelected = (i == _eqSelectedBand);
             bool bandEnabled = band.Enabled;
-            double r = isSelected ? 9.0 : 7.0;
+            double r = isSelected ? 9.0 : EqHandleRadius;
             byte alpha = bandEnabled ? (byte)255 : (byte)128;
             byte fillAlpha = bandEnabled ? (byte)128 : (byte)64;
 
@@ -470,20 +470,7 @@ public partial class MainWindow
             EQBand band = provider.Bands[i];
             band.Enabled = false;
             band.GainDb = 0f;
-            // These default frequencies are written inline here and again in the preset handler,
-            // while ResetBandToDefault reads EqDefaultFrequencies. The three must be kept in step.
-            band.Frequency = i switch
-            {
-                0 => 30f,
-                1 => 80f,
-                2 => 200f,
-                3 => 500f,
-                4 => 1000f,
-                5 => 2500f,
-                6 => 6000f,
-                7 => 18000f,
-                _ => band.Frequency,
-            };
+            band.Frequency = EqDefaultFrequencies[i];
             // Peak bands reset to a Q of 1.0, and all other types reset to 0.71.
             band.Q = (band.Type == EQBandType.Peak) ? 1.0f : 0.71f;
             band.Slope = 12;
@@ -527,18 +514,7 @@ public partial class MainWindow
             EQBand band = provider.Bands[i];
             band.Enabled = false;
             band.GainDb = 0f;
-            band.Frequency = i switch
-            {
-                0 => 30f,
-                1 => 80f,
-                2 => 200f,
-                3 => 500f,
-                4 => 1000f,
-                5 => 2500f,
-                6 => 6000f,
-                7 => 18000f,
-                _ => band.Frequency,
-            };
+            band.Frequency = EqDefaultFrequencies[i];
             band.Q = (band.Type == EQBandType.Peak) ? 1.0f : 0.71f;
             band.Slope = 12;
         }

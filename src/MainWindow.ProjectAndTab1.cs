@@ -120,7 +120,7 @@ namespace GuitarVideoBuilder
             {
                 Orientation = Orientation.Vertical,
                 VerticalAlignment = VerticalAlignment.Center,
-                Margin = new Thickness(EqMinFreq)
+                Margin = new Thickness(20)
             };
             panel.Children.Add(new TextBlock
             {

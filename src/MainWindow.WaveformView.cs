@@ -431,7 +431,7 @@ namespace GuitarVideoBuilder
             var zeroPen = new Pen(new SolidColorBrush(Color.FromRgb(255, 68, 68)), 1.0); zeroPen.Freeze();
             var textBrush = new SolidColorBrush(Color.FromRgb(144, 144, 168)); textBrush.Freeze();
             var typeface = new Typeface(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-            double[] dbValues = { 0, -6, -12, EqMinDb, -48 };
+            double[] dbValues = { 0, -6, -12, -24, -48 };
 
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())
@@ -459,7 +459,7 @@ namespace GuitarVideoBuilder
             {
                 // The ticks follow the vertical zoom as DrawWaveform does; one above the lane is
                 // left out.
-                double amp = Math.Pow(10, db / EqMinFreq) * _waveVZoom;
+                double amp = Math.Pow(10, db / 20) * _waveVZoom;
                 if (amp > 1) continue;
                 double yTop = centerY - amp * halfHeight;
                 double yBot = centerY + amp * halfHeight;
