@@ -59,12 +59,11 @@ public class ConvolutionReverbProvider : ISampleProvider
 
             // Read all samples
             var totalSamples = (int)(reader.Length / (reader.WaveFormat.BitsPerSample / 8));
-            var frameCount = totalSamples / irChannels;
             var raw = new float[totalSamples];
             var floatCount = reader.Read(raw, 0, totalSamples);
-            // frameCount is recomputed from what Read actually returned, since the file can yield
-            // fewer floats than the length implies.
-            frameCount = floatCount / irChannels;
+            // frameCount comes from what Read actually returned, since the file can yield fewer
+            // floats than the length implies.
+            var frameCount = floatCount / irChannels;
 
             // Split into left and right
             float[] left, right;

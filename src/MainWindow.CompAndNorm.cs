@@ -513,15 +513,14 @@ public partial class MainWindow : Window
             _suppressCompPresetChanged = false;
 
             _suppressCompUserPresetChanged = true;
-            string savedName = name;
             // The selection is cleared but the name kept as text, so the combo shows what was
             // loaded and the Save button targets the same name.
             cmbCompUserPreset.SelectedIndex = -1;
-            cmbCompUserPreset.Text = savedName;
+            cmbCompUserPreset.Text = name;
             _suppressCompUserPresetChanged = false;
 
             Keyboard.ClearFocus();
-            txtCompStatus.Text = "Loaded: " + savedName;
+            txtCompStatus.Text = "Loaded: " + name;
         }
         catch (Exception ex)
         {

@@ -235,7 +235,6 @@ public partial class MainWindow
         if (provider == null)
         {
             int probeRate = _waveSampleRate > 0 ? _waveSampleRate : 44100;
-            WaveFormat probeFormat = WaveFormat.CreateIeeeFloatWaveFormat(probeRate, 2);
             dummyProbe = new SignalGenerator(probeRate, 2) { Gain = 0, Type = SignalGeneratorType.Sin };
             provider = new ParametricEQProvider(dummyProbe);
         }
@@ -367,7 +366,7 @@ public partial class MainWindow
                 TextBlock label = new()
                 {
                     Text = labelText,
-                    FontFamily = new System.Windows.Media.FontFamily("Consolas"),
+                    FontFamily = new FontFamily("Consolas"),
                     FontSize = 9.0,
                     FontWeight = FontWeights.Bold,
                     Foreground = new SolidColorBrush(strokeColor),

@@ -626,8 +626,7 @@ namespace GuitarVideoBuilder
             DetectKeyframeIntervalAsync(_videoPath);
 
             // 回転角度とコーデックを取得し、LibVLC に反映
-            int rotation = await DetectVideoRotationAsync(_videoPath);
-            _videoRotation = rotation;
+            _videoRotation = await DetectVideoRotationAsync(_videoPath);
             _videoCodec = await DetectVideoCodecAsync(_videoPath);
             UpdateRotatedLibVLC();
             // The synced preview, offsets and WAV state belong to the previous video and must be

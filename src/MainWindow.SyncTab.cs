@@ -156,10 +156,9 @@ public partial class MainWindow
             videoViewSync.Visibility = Visibility.Visible;
             if (videoViewSync.MediaPlayer != _syncPlayer)
                 videoViewSync.MediaPlayer = _syncPlayer;
-            TimeSpan? syncPreviewSeek = null;
             // The preview is loaded muted and paused on its first frame; audio is attached on play
             // or seek through ReloadSyncVlcWithAudioAsync.
-            await LoadSyncVlcNoAudioAsync(seekTime: syncPreviewSeek);
+            await LoadSyncVlcNoAudioAsync();
             UpdateSyncPlaybackButtons();
             progressSeekSync.Value = 0;
             SyncUpdateTimeDisplayValues();
@@ -236,7 +235,6 @@ public partial class MainWindow
         for (int j = 0; j < coarseCorrLen; j += coarseInnerStep)
             shortEnergyCoarse += shortSamples[j] * shortSamples[j];
 
-        double shortEnergyCoarseLocal = shortEnergyCoarse;
         var coarseResults = new double[maxOffset / coarseStep + 1];
         Parallel.For(0, maxOffset / coarseStep + 1, i =>
         {
@@ -258,7 +256,7 @@ public partial class MainWindow
             // Short energy is summed over the whole coarse window even when the long tail is
             // shorter, so offsets near the end score lower; these scores only rank candidates
             // before the full-resolution passes.
-            double denom = Math.Sqrt(shortEnergyCoarseLocal * longEnergyPartial);
+            double denom = Math.Sqrt(shortEnergyCoarse * longEnergyPartial);
             coarseResults[i] = denom > 0 ? dotPartial / denom : 0;
         });
 
@@ -982,8 +980,7 @@ public partial class MainWindow
         _adjustDebounceToken?.Cancel();
         _adjustDebounceToken?.Dispose();
         _adjustDebounceToken = new CancellationTokenSource();
-        var token = _adjustDebounceToken.Token;
-        _ = DebounceAdjustAsync(token);
+        _ = DebounceAdjustAsync(_adjustDebounceToken.Token);
     }
 
     private async Task DebounceAdjustAsync(CancellationToken token)

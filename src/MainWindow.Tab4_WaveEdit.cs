@@ -547,8 +547,7 @@ namespace GuitarVideoBuilder
             int bytesPerFrame = 4 * _waveChannels;
             // The cursor is taken from the stream position, which is where the next Play will seek
             // to.
-            int frame = (int)(_waveEditStream.Position / bytesPerFrame);
-            _waveCursorFrame = frame;
+            _waveCursorFrame = (int)(_waveEditStream.Position / bytesPerFrame);
             StopWaveEditRendering();
             // Unsubscribed before Stop so this manual stop does not reach WaveEditPlaybackStopped
             // and reset the state to Idle over Paused.

@@ -68,7 +68,6 @@ namespace GuitarVideoBuilder
                 _waveSelStartSample = _waveSelEndSample = -1;
                 // Building these peaks can be slow, so it runs off the UI thread.
                 Task.Run(BuildCompPeaks);
-                return;
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -627,7 +626,7 @@ namespace GuitarVideoBuilder
                 _waveSelStartSample = _waveSelEndSample = -1;
                 DrawSelection();
                 UpdateWaveEditButtons();
-                BtnWavPlay_Click(this, new System.Windows.RoutedEventArgs());
+                BtnWavPlay_Click(this, new RoutedEventArgs());
                 e.Handled = true;
                 return;
             }
@@ -640,7 +639,7 @@ namespace GuitarVideoBuilder
                 // A frame is turned into a byte offset at four bytes per sample value, and the
                 // result is clamped to the stream length.
                 long newPos = (long)newFrame * _waveChannels * 4;
-                _waveEditStream!.Position = Math.Clamp(newPos, 0, _waveEditStream.Length);
+                _waveEditStream.Position = Math.Clamp(newPos, 0, _waveEditStream.Length);
                 _waveCursorFrame = newFrame;
                 DrawPlaybackCursor(newFrame);
                 return;

@@ -332,7 +332,7 @@ namespace GuitarVideoBuilder
             project.Common.ManualAdjustMs = _manualAdjustMs;
             // Effect order is stored as config keys rather than enum values, so the saved order
             // depends on the key strings FxTypeHelper.ToConfigKey produces.
-            project.Common.EffectOrder = _effectOrder.Select(GuitarVideoBuilder.FxTypeHelper.ToConfigKey).ToArray();
+            project.Common.EffectOrder = _effectOrder.Select(FxTypeHelper.ToConfigKey).ToArray();
 
             // Tab3 Subtitle
             project.Tab3Subtitle.Enabled = _subtitleEnabled;
@@ -411,9 +411,9 @@ namespace GuitarVideoBuilder
             // step with _availableIRs; in that case IrFile is left unset.
             if (cmbIRPreset.SelectedIndex >= 0 && cmbIRPreset.SelectedIndex < _availableIRs.Count)
             {
-                // Only the file name of the IR path (Item2) is kept, so on load the IR has to be
+                // Only the file name of the IR path is kept, so on load the IR has to be
                 // looked up again by name among the available IRs.
-                project.Tab7Reverb.IrFile = Path.GetFileName(_availableIRs[cmbIRPreset.SelectedIndex].Item2);
+                project.Tab7Reverb.IrFile = Path.GetFileName(_availableIRs[cmbIRPreset.SelectedIndex].Path);
             }
             project.Tab7Reverb.DryDb = sliderDry.Value;
             project.Tab7Reverb.WetDb = sliderWet.Value;
@@ -426,7 +426,7 @@ namespace GuitarVideoBuilder
             project.Tab8Export.TpCeiling = sliderMasterTPCeiling.Value;
             // The codec is taken from the selected item's display text; an empty string is stored
             // when nothing is selected or the item is not a ComboBoxItem.
-            project.Tab8Export.Codec = (cmbSubCodec.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "";
+            project.Tab8Export.Codec = (cmbSubCodec.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
 
             return project;
         }
@@ -434,7 +434,7 @@ namespace GuitarVideoBuilder
         /// <summary>
         /// Formats each channel as two uppercase hex digits, e.g. R=255, G=16, B=0 gives "#FF1000".
         /// </summary>
-        private static string ColorToHex(System.Windows.Media.Color c) =>
+        private static string ColorToHex(Color c) =>
             $"#{c.R:X2}{c.G:X2}{c.B:X2}";
     }
 }
