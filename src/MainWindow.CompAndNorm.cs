@@ -19,7 +19,7 @@ namespace GuitarVideoBuilder;
 
 public partial class MainWindow : Window
 {
-    #region — Waveform Data & Drawing
+    #region — Comp waveform drawing
 
     private void DrawCompCompressedWaveform()
     {
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region — Tab 7: Norm
+    #region — Tab 8: Norm
 
     private bool IsLUFSMode => rbNormLUFS.IsChecked == true;
 

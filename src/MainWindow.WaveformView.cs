@@ -579,8 +579,8 @@ namespace GuitarVideoBuilder
         {
             // Stops when selection ends, no data is loaded, or there is nothing to scroll.
             if (!_waveSelecting || _waveData == null || _waveZoom <= 1.01) { _waveAutoScrollTimer!.Stop(); return; }
-            double pixelsPerTick = Math.Abs(_waveAutoScrollSpeed) * 0.05;
-            double newPos = _waveScrollPos + pixelsPerTick * Math.Sign(_waveAutoScrollSpeed);
+            double scrollStep = Math.Abs(_waveAutoScrollSpeed) * 0.05;
+            double newPos = _waveScrollPos + scrollStep * Math.Sign(_waveAutoScrollSpeed);
             double clampedNew = Math.Clamp(newPos, 0.0, 1.0);
             // The timer stops once the view is already at either end.
             if (Math.Abs(clampedNew - _waveScrollPos) < 1e-9) { _waveAutoScrollTimer!.Stop(); return; }

@@ -97,26 +97,27 @@ namespace GuitarVideoBuilder
         private int _waveChannels;
         private int _waveSampleRate;
         /// <summary>
-        /// Stored as min,max pairs, so the array length is twice the number of display columns.
+        /// One absolute peak per block of about 64 frames, across all channels (BuildWaveformPeaks).
         /// </summary>
-        private float[] _waveformPeaks;    // downsampled peaks for display (min,max pairs per pixel)
+        private float[] _waveformPeaks;
 
         private bool _waveDataLoaded;
         private bool _waveDataDirty;      // true = data modified; flush to WAV before playback
-        private double _waveScrollPos;     // horizontal scroll position (seconds)
+        private double _waveScrollPos;     // horizontal scroll position (0–1 of the scrollable range)
         /// <summary>
-        /// 0 keeps the head in place, 1 keeps the tail, and 2 fits the whole clip to the view.
+        /// 0 zooms about the mouse, 1 keeps the head in place and 2 keeps the tail.
         /// </summary>
-        private int _waveZoomAnchor;        // 0=head, 1=tail, 2=fit
+        private int _waveZoomAnchor;
         private int _waveViewStartFrame;
         private int _waveViewEndFrame;
         private bool _suppressScrollEvent; // prevent scroll-sync recursion
         private bool _waveSelecting;
         private double _waveSelStartX;     // drag-select origin (local canvas X)
         /// <summary>
-        /// Negative values scroll left; the value is applied once per timer tick.
+        /// -1 to 1, negative scrolling left; each timer tick moves the 0–1 scroll position by
+        /// 0.05 times this.
         /// </summary>
-        private double _waveAutoScrollSpeed; // seconds per tick (negative = left)
+        private double _waveAutoScrollSpeed;
 
         private PlayState _tab4PlayState;
         private NAudio.Wave.WaveOutEvent _waveEditWaveOut;
